@@ -187,9 +187,9 @@ namespace Renlavan.AddOn.AttachmentRelocator
             }
             catch (System.ServiceModel.FaultException faultException)
             {
-                // Uses the fault's inner message; a fault with no inner exception throws here
-                // instead, and the catch below does not handle it.
-                throw new InvalidPluginExecutionException(faultException.InnerException.Message);
+                // Uses the fault's inner message, or the fault's own message when it has no
+                // inner exception, as with a fault from the organization service.
+                throw new InvalidPluginExecutionException(faultException.InnerException?.Message ?? faultException.Message);
             }
             catch (Exception ex)
             {

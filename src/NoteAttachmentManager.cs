@@ -234,7 +234,7 @@ namespace Renlavan.AddOn.AttachmentRelocator
             }
             catch (System.ServiceModel.FaultException faultException)
             {
-                throw new InvalidPluginExecutionException(faultException.InnerException.Message);
+                throw new InvalidPluginExecutionException(faultException.InnerException?.Message ?? faultException.Message);
             }
             catch (Exception ex)
             {
