@@ -174,10 +174,10 @@ namespace Renlavan.AddOn.AttachmentRelocator
                             if (_preImage != string.Empty)
                             {
                                 Attachment _attachment = new Attachment();
-                                // The shared value is "id:filename"; only the first two parts are
-                                // read, so a file name containing ':' is cut at that colon.
-                                _attachment.Id = _preImage.Split(':')[0];
-                                _attachment.FileName = _preImage.Split(':')[1];
+                                // The shared value is "id:filename"; it is split at the first colon
+                                // only, since the id holds none and a file name may.
+                                _attachment.Id = _preImage.Split(new[] { ':' }, 2)[0];
+                                _attachment.FileName = _preImage.Split(new[] { ':' }, 2)[1];
                                 _blobManager.DeleteBlob(_setting.AzureBlobName, _setting.EmailFolderName, _attachment);
                             }
                         }
