@@ -3,7 +3,7 @@
 set -u
 cd "$(dirname "$0")"
 npm ci --no-audit --no-fund || exit 1
-node_modules/.bin/azurite-blob --inMemoryPersistence --skipApiVersionCheck --blobHost 127.0.0.1 --blobPort 10000 &
+node_modules/.bin/azurite-blob --inMemoryPersistence --skipApiVersionCheck --disableTelemetry --blobHost 127.0.0.1 --blobPort 10000 &
 azurite=$!
 dotnet test tests
 status=$?
