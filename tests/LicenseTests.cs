@@ -1,8 +1,10 @@
+using FakeItEasy;
 using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Plugins;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using System;
+using System.ServiceModel;
 using Xunit;
 
 namespace Renlavan.AddOn.AttachmentRelocator.Tests
@@ -38,6 +40,23 @@ namespace Renlavan.AddOn.AttachmentRelocator.Tests
             Assert.Equal(attachment["body"], service.Retrieve("activitymimeattachment", attachment.Id, new ColumnSet("body"))["body"]);
             Assert.Equal(note["documentbody"], service.Retrieve("annotation", note.Id, new ColumnSet("documentbody"))["documentbody"]);
             Assert.False(Host.Container(configuration).Exists().Value);
+        }
+
+        // The organization service refuses the first read (the configuration) with a fault that,
+        // like every organization service fault, has no inner exception.
+        [Fact]
+        public void Both_plugins_pass_on_a_service_fault_with_its_own_message()
+        {
+            var organization = Host.Organization();
+            var note = Host.Note();
+            A.CallTo(() => organization.GetOrganizationService().RetrieveMultiple(A<QueryBase>._))
+                .Throws(new FaultException<OrganizationServiceFault>(new OrganizationServiceFault(), new FaultReason("Principal user is missing prvReadren_attachmentconfiguration privilege.")));
+
+            var emailStep = Step(organization, "Update", Guid.NewGuid(), new Entity("email") { ["statuscode"] = new OptionSetValue(3) });
+            var noteStep = Step(organization, "Create", note.Id, note);
+
+            Assert.Contains("privilege", Assert.Throws<InvalidPluginExecutionException>(() => organization.ExecutePluginWith<EmailAttachmentManager>(emailStep)).Message);
+            Assert.Contains("privilege", Assert.Throws<InvalidPluginExecutionException>(() => organization.ExecutePluginWith<NoteAttachmentManager>(noteStep)).Message);
         }
 
         // The post-operation step of the message, started as the host starts it.
