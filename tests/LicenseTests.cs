@@ -42,8 +42,8 @@ namespace Renlavan.AddOn.AttachmentRelocator.Tests
             Assert.False(Host.Container(configuration).Exists().Value);
         }
 
-        // The organization service refuses the first read (the configuration) with a fault that,
-        // like every organization service fault, has no inner exception.
+        // The organization service refuses the first read (the configuration) with a fault that
+        // has no inner exception, the common case.
         [Fact]
         public void Both_plugins_pass_on_a_service_fault_with_its_own_message()
         {
