@@ -42,15 +42,13 @@ namespace Renlavan.AddOn.AttachmentRelocator
                 validationCondition = (_primaryEntityName.Equals(Utility.activitymimeattachment)
                                         && _messageName.Equals(Utility.DELETE)
                                         && _stage == (int)EnumPluginStage.PreOperation);
-                string _emailAttachmentPreImage;
                 if (validationCondition)
                 {
                     // The attachment row is still readable in pre-operation, so its id and file
                     // name are captured here for the post-operation delete, where the row is gone.
-                    _emailAttachmentPreImage = Helper.RetrieveEmailAttachmentForDeletion(_service, _tracer, _primaryEntityId);
                     // SharedVariables carry values from the pre stage to the post stage of the
                     // same delete; Add throws if the key is already present in this pipeline.
-                    _context.SharedVariables.Add(Utility.PreImage, _emailAttachmentPreImage);
+                    _context.SharedVariables.Add(Utility.PreImage, Helper.RetrieveEmailAttachmentForDeletion(_service, _tracer, _primaryEntityId));
                     _tracer.Trace("Attachment Detail stored in Shared Variable");
                 }
                 #endregion
