@@ -104,7 +104,7 @@ namespace Renlavan.AddOn.AttachmentRelocator
                             // the rest stay untouched in the email.
                             if (Utility.ValidateSyncRules(_tracer, _setting, _attachment))
                             {
-                                #region Update state to Completed
+                                #region Reopen email
                                 _tracer.Trace("ChangeEmailState");
                                 // Reopen the email once so its attachments can be replaced
                                 if (!emailStateUpdateFlag)
